@@ -14,6 +14,9 @@ namespace SeldaRex.Tests
     {
         static readonly LocalHttpSever s_server = StartServer();
         static readonly string s_sKeyPath = Environment.Is64BitOperatingSystem ? @"SOFTWARE\WOW6432Node\ZenterixPc" : @"SOFTWARE\ZenterixPc";
+        // the outermost key of that path that the tests make (WOW6432Node where missing), removed after each test
+        static readonly string s_sParentKeyPath = s_sKeyPath.Substring(0, s_sKeyPath.LastIndexOf('\\'));
+        static readonly string s_sMadeKeyPath = Registry.LocalMachine.OpenSubKey(s_sParentKeyPath) == null ? s_sParentKeyPath : s_sKeyPath;
         readonly string m_sInstallDir = Path.Combine(Path.GetTempPath(), "SeldaRexInstall_" + Guid.NewGuid().ToString("N"));
 
         static LocalHttpSever StartServer()
@@ -25,7 +28,7 @@ namespace SeldaRex.Tests
 
         public void Dispose()
         {
-            Registry.LocalMachine.DeleteSubKeyTree(s_sKeyPath, false);
+            Registry.LocalMachine.DeleteSubKeyTree(s_sMadeKeyPath, false);
             if (Directory.Exists(m_sInstallDir))
             {
                 Directory.Delete(m_sInstallDir, true);
@@ -47,7 +50,7 @@ namespace SeldaRex.Tests
 
         static string Get(string sQuery)
         {
-            GC.KeepAlive(s_server);
+            GC.KeepAlive(s_server); // starts the server on first use
             for (int i = 0; ; i++)
             {
                 try

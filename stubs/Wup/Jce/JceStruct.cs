@@ -168,7 +168,7 @@ namespace Wup.Jce
             }
             if (type == typeof(List<byte>))
             {
-                ReadHead(stream, out int iTag, out int iItemType);
+                ReadHead(stream, out _, out int iItemType);
                 if (iType != SIMPLE_LIST || iItemType != INT8)
                 {
                     throw new InvalidDataException();
@@ -181,7 +181,7 @@ namespace Wup.Jce
                 Type itemType = type.GetGenericArguments()[0];
                 for (int i = ReadLength(stream); i > 0; i--)
                 {
-                    ReadHead(stream, out int iTag, out int iItemType);
+                    ReadHead(stream, out _, out int iItemType);
                     vList.Add(Read(stream, itemType, iItemType));
                 }
                 return vList;
@@ -227,7 +227,7 @@ namespace Wup.Jce
 
         static int ReadLength(Stream stream)
         {
-            ReadHead(stream, out int iTag, out int iType);
+            ReadHead(stream, out _, out int iType);
             return checked((int)ReadNumber(stream, iType));
         }
 
