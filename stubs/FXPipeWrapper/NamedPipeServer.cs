@@ -1,6 +1,6 @@
 // Stand-in for FXPipeWrapper, which no registry serves: a named-pipe server over System.IO.Pipes
-// that serves one client at a time, the next one once it leaves. Each message is framed by a 4-byte length, since Linux pipes
-// have no message mode.
+// that serves one client at a time, the next one once it leaves. Each message is framed by a
+// 4-byte length, since Linux pipes have no message mode.
 using System;
 using System.IO;
 using System.IO.Pipes;
