@@ -44,8 +44,9 @@ namespace SeldaRex
                 m_httpServer = new LocalHttpSever();
                 m_httpServer.Start();
             }
-            catch
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.WriteLine("[dl] App_Startup:" + ex.Message);
             }
         }
 
@@ -85,8 +86,9 @@ namespace SeldaRex
                 });
                 m_pipeServer.PushMessage(ref sendBytes);
             }
-            catch
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.WriteLine("[dl] AddPipeSendTask:" + ex.Message);
             }
         }
     }

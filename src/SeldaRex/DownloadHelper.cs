@@ -22,7 +22,7 @@ namespace SeldaRex
         }
 
         BlockingCollection<VelreNex.NORRORIA.PrimaryProtocol> _vWaitTask = new BlockingCollection<VelreNex.NORRORIA.PrimaryProtocol>();
-        Dictionary<string, DownType> _dictDownloads = new Dictionary<string, DownType>();
+        ConcurrentDictionary<string, DownType> _dictDownloads = new ConcurrentDictionary<string, DownType>();
 
         public DownloadHelper()
         {
@@ -206,7 +206,7 @@ namespace SeldaRex
                     return;
                 }
 
-                if (_dictDownloads.ContainsKey(req.sDownloadUrl))
+                if (_dictDownloads.TryGetValue(req.sDownloadUrl, out DownType eType) && eType != DownType.Type_Failure_1)
                 {
                     VelreNex.NORRORIA.SecPack.SecDownloadRsp resp = new VelreNex.NORRORIA.SecPack.SecDownloadRsp();
                     resp.iSucceed = 1;
@@ -217,9 +217,10 @@ namespace SeldaRex
                 }
                 else
                 {
-                    _dictDownloads.Add(req.sDownloadUrl, DownType.Type_None);
+                    _dictDownloads[req.sDownloadUrl] = DownType.Type_None;
 
                     VelreNex.NORRORIA.SecPack.SecDownloadRsp resp = DoPackDownload(req);
+                    _dictDownloads[req.sDownloadUrl] = resp != null && resp.iSucceed == 0 ? DownType.Type_Success : DownType.Type_Failure_1;
                     App app = (App)Application.Current;
                     app.AddPipeSendTask(resp, VelreNex.NORRORIA.PrimaryPackType.kSecPackTypeDownload);
                 }
@@ -248,7 +249,7 @@ namespace SeldaRex
                     return;
                 }
 
-                if (_dictDownloads.ContainsKey(req.sDownloadUrl))
+                if (_dictDownloads.TryGetValue(req.sDownloadUrl, out DownType eType) && eType != DownType.Type_Failure_1)
                 {
                     VelreNex.NORRORIA.SecPack.SecDownloadRsp resp = new VelreNex.NORRORIA.SecPack.SecDownloadRsp();
                     resp.iSucceed = 1;
@@ -259,13 +260,14 @@ namespace SeldaRex
                 }
                 else
                 {
-                    _dictDownloads.Add(req.sDownloadUrl, DownType.Type_None);
+                    _dictDownloads[req.sDownloadUrl] = DownType.Type_None;
 
                     System.Threading.Thread remindDelayThread = new System.Threading.Thread(() =>
                     {
                         try
                         {
                             VelreNex.NORRORIA.SecPack.SecDownloadRsp resp = DoUpdatePackDownload(req);
+                            _dictDownloads[req.sDownloadUrl] = resp != null && resp.iSucceed == 0 ? DownType.Type_Success : DownType.Type_Failure_1;
 
                             App app = (App)Application.Current;
                             app.AddPipeSendTask(resp, VelreNex.NORRORIA.PrimaryPackType.kSecPackTypeDownload);
@@ -427,10 +429,12 @@ namespace SeldaRex
 
                 if (!UnCompressFile(folder, tempPath))
                 {
+                    System.IO.File.Delete(tempPath);
                     iReportType = (int)PlayerReportType.kUnCompressFail;
                     ReportUpdateResult(3, info.iRuleId, info.iIsTestEnv, userId);
                     return;
                 }
+                System.IO.File.Delete(tempPath);
                 // 加版本文件
                 if (!System.IO.File.Exists(filePath))
                 {
@@ -499,6 +503,11 @@ namespace SeldaRex
                         {
                             resp.iSucceed = 0;
                         }
+                        System.IO.File.Delete(sSavePath);
+                    }
+                    else
+                    {
+                        resp.iSucceed = 0;
                     }
                 }
             }
@@ -561,6 +570,11 @@ namespace SeldaRex
                         {
                             ReportUpdateResult(3, info.iRuleId, info.iIsTestEnv, userId, true);
                         }
+                        System.IO.File.Delete(sSavePath);
+                    }
+                    else
+                    {
+                        resp.iSucceed = 0;
                     }
                 }
                 else
@@ -621,7 +635,7 @@ namespace SeldaRex
                 }
 
                 System.Net.HttpWebResponse webRes = (System.Net.HttpWebResponse)System.Net.WebRequest.Create(sUrl).GetResponse();
-                if (webRes.ContentLength > 0)
+                if (webRes.ContentLength != 0)
                 {
                     azStream = webRes.GetResponseStream();
                     outStream = new System.IO.FileStream(sLocalPath, System.IO.FileMode.Create);
@@ -640,6 +654,7 @@ namespace SeldaRex
                     azStream = null;
                     outStream = null;
                 }
+                webRes.Close();
 
                 if (System.IO.File.Exists(sLocalPath))
                 {
@@ -715,9 +730,10 @@ namespace SeldaRex
 
                 SevenZip.SevenZipBase.SetLibraryPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.dll"));
 
-                SevenZip.SevenZipExtractor tmp = new SevenZip.SevenZipExtractor(sZipFilePath);
-                tmp.ExtractArchive(sExtractPath);
-                tmp.Dispose();
+                using (SevenZip.SevenZipExtractor tmp = new SevenZip.SevenZipExtractor(sZipFilePath))
+                {
+                    tmp.ExtractArchive(sExtractPath);
+                }
 
                 return true;
             }
@@ -864,6 +880,7 @@ namespace SeldaRex
                 }
 
                 HttpStatusCode stat = res.StatusCode;
+                res.Close();
                 System.Diagnostics.Trace.WriteLine(String.Format("[dl] HttpSendUniPacket fun:{0}, code:{1}, {2}", packet.FuncName, (int)stat, stat.ToString()));
             }
             catch (Exception ex)

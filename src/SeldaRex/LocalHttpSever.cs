@@ -24,11 +24,11 @@ namespace SeldaRex
             try
             {
                 _isStart = true;
+                _httpListener.Prefixes.Add("http://127.0.0.1:20192/");
+                _httpListener.Start();
+                _runEvent.Set();
                 Task.Run(() =>
                  {
-                     _httpListener.Prefixes.Add("http://127.0.0.1:20192/");
-                     _httpListener.Start();
-                     _runEvent.Set();
                      HandleIncommingConnections().GetAwaiter().GetResult();
                      _httpListener.Stop();
                      _isStart = false;
@@ -44,15 +44,17 @@ namespace SeldaRex
         public void Stop()
         {
             _runEvent.Reset();
+            _httpListener.Stop();
         }
 
         private async Task HandleIncommingConnections()
         {
             while (_runEvent.WaitOne(500))
             {
+                HttpListenerContext ctx = null;
                 try
                 {
-                    var ctx =await _httpListener.GetContextAsync();
+                    ctx =await _httpListener.GetContextAsync();
                     HttpListenerRequest req= ctx.Request;
                     HttpListenerResponse rsp = ctx.Response;
                     NameValueCollection qsComb = req.QueryString;
@@ -88,6 +90,7 @@ namespace SeldaRex
                 catch (Exception exception)
                 {
                     Console.WriteLine(exception);
+                    ctx?.Response.Abort();
                 }
             }
         }
@@ -110,7 +113,10 @@ namespace SeldaRex
             if (!File.Exists(sClientPath))
                 return -1;
 
-            return Process.Start(sClientPath, strcmd) == null ? -1 : 0;
+            // the parameter goes to the client as one argument, quoted the way Windows splits a command line
+            string sArgument = System.Text.RegularExpressions.Regex.Replace(strcmd, @"(\\*)""", @"$1$1\""");
+            sArgument = "\"" + System.Text.RegularExpressions.Regex.Replace(sArgument, @"(\\+)$", "$1$1") + "\"";
+            return Process.Start(sClientPath, sArgument) == null ? -1 : 0;
         }
 
         String GetInstallPath()

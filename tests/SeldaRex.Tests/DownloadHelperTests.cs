@@ -67,7 +67,15 @@ namespace SeldaRex.Tests
                 while (true)
                 {
                     HttpListenerContext ctx = await m_listener.GetContextAsync();
-                    ctx.Response.ContentLength64 = m_vArchive.Length;
+                    // "?chunked" is sent without a length
+                    if (ctx.Request.Url.Query == "?chunked")
+                    {
+                        ctx.Response.SendChunked = true;
+                    }
+                    else
+                    {
+                        ctx.Response.ContentLength64 = m_vArchive.Length;
+                    }
                     ctx.Response.OutputStream.Write(m_vArchive, 0, m_vArchive.Length);
                     ctx.Response.Close();
                 }
@@ -89,7 +97,7 @@ namespace SeldaRex.Tests
         }
 
         [Fact]
-        public void DownloadOneFile_UnpacksIntoSavePath_OrFailsOnWrongMd5()
+        public void DownloadOneFile_UnpacksIntoSavePath_SavesPlainFile_OrFailsOnWrongMd5()
         {
             string sSavePath = Path.Combine(m_sRoot, "pack");
             SecDownloadReq req = new SecDownloadReq { sDownloadUrl = m_sUrl, sTaskGuid = "task", sFileType = "ZIP", sSavePath = sSavePath, sFileMd5 = m_sMd5 };
@@ -98,6 +106,17 @@ namespace SeldaRex.Tests
             Assert.Equal("task", rsp.sTaskGuid);
             AssertUnpacked(sSavePath);
 
+            req.sDownloadUrl = m_sUrl + "?chunked";
+            req.sSavePath = Path.Combine(m_sRoot, "chunked");
+            Assert.Equal(0, ((SecDownloadRsp)Call("DoPackDownload", req)).iSucceed);
+            AssertUnpacked(req.sSavePath);
+
+            req.sFileType = "dll";
+            req.sSavePath = Path.Combine(m_sRoot, "plain.dll");
+            Assert.Equal(0, ((SecDownloadRsp)Call("DoPackDownload", req)).iSucceed);
+            Assert.Equal(m_vArchive, File.ReadAllBytes(req.sSavePath));
+
+            req.sFileType = "zip";
             req.sSavePath = Path.Combine(m_sRoot, "bad");
             req.sFileMd5 = "0123456789abcdef0123456789abcdef";
             rsp = (SecDownloadRsp)Call("DoPackDownload", req);
@@ -126,7 +145,7 @@ namespace SeldaRex.Tests
         }
 
         [Fact]
-        public void SilentUpdate_UnpacksWritesVersionConfigAndKeepsTwoVersions()
+        public void SilentUpdate_UnpacksWritesVersionConfigAndKeepsTwoVersions_OrSavesPlainFile()
         {
             foreach (string sVersion in new[] { "1.0", "2.0", "3.0" })
             {
@@ -145,6 +164,10 @@ namespace SeldaRex.Tests
             AssertUnpacked(req.sSavePath);
             Assert.Equal(new[] { "[Other]", "Version=9", "[Verify]", "Version=3.0", "MD5=" + m_sMd5 }, File.ReadAllLines(sConfigPath + "versionConfig.ini"));
             Assert.Equal(new[] { "2.0", "3.0" }, Directory.GetDirectories(m_sRoot).Select(Path.GetFileName).OrderBy(s => s));
+
+            req.sFileType = "dll";
+            req.sSavePath = Path.Combine(m_sRoot, "plain.dll");
+            Assert.Equal(0, ((SecDownloadRsp)Call("DoUpdatePackDownload", req)).iSucceed);
         }
     }
 }

@@ -76,17 +76,17 @@ namespace SeldaRex.Tests
         }
 
         [Fact]
-        public void OpenClient_StartsTheClientWithItsArguments()
+        public void OpenClient_StartsTheClientWithTheParameterAsOneArgument()
         {
             Assert.Equal("{\"result\":{\"isInstall\":0,\"open\":-1,\"errcode\":-1}}", Get("OpenClient=x"));
             string sArgsPath = Path.Combine(m_sInstallDir, "args.txt");
-            Install("#!/bin/sh\necho \"$@\" > '" + sArgsPath + ".tmp' && mv '" + sArgsPath + ".tmp' '" + sArgsPath + "'\n");
-            Assert.Equal("{\"result\":{\"isInstall\":0,\"open\":0,\"errcode\":0}}", Get("OpenClient=--room%3D42"));
+            Install("#!/bin/sh\nprintf '%s\\n' \"$@\" > '" + sArgsPath + ".tmp' && mv '" + sArgsPath + ".tmp' '" + sArgsPath + "'\n");
+            Assert.Equal("{\"result\":{\"isInstall\":0,\"open\":0,\"errcode\":0}}", Get("OpenClient=--room%3DMy%20Room"));
             for (int i = 0; i < 50 && !File.Exists(sArgsPath); i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.Equal("--room=42", File.ReadAllText(sArgsPath).Trim());
+            Assert.Equal("--room=My Room", File.ReadAllText(sArgsPath).Trim());
         }
     }
 }
