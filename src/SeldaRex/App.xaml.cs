@@ -27,8 +27,8 @@ namespace SeldaRex
         {
             try
             {
-                mutex = new System.Threading.Mutex(true, "____MUTEX_PC_EXE_NAMEPIPE_SB_____", out bool __bAppend);
-                if (__bAppend == false)
+                mutex = new System.Threading.Mutex(true, "____MUTEX_PC_EXE_NAMEPIPE_SB_____", out bool bCreatedNew);
+                if (bCreatedNew == false)
                 {
                     Environment.Exit(0);
                     return;

@@ -126,7 +126,7 @@ namespace SeldaRex
                 int nIndex = -1;
                 for (int i = 0; i < req.vDownloadUrl.Count;)
                 {
-                    bool bOld = (nIndex != i);
+                    bool bFirstTry = (nIndex != i);
                     nIndex = i;
                     if (DoDownloadFile(req.vDownloadUrl[i], req.sFileMd5, req.sSavePath))
                     {
@@ -154,7 +154,7 @@ namespace SeldaRex
                             }
                             else
                             {
-                                if (!bOld)
+                                if (!bFirstTry)
                                 {
                                     i = i + 1;
                                 }
@@ -262,7 +262,7 @@ namespace SeldaRex
                 {
                     _dictDownloads[req.sDownloadUrl] = DownType.Type_None;
 
-                    System.Threading.Thread remindDelayThread = new System.Threading.Thread(() =>
+                    System.Threading.Thread updateThread = new System.Threading.Thread(() =>
                     {
                         try
                         {
@@ -277,8 +277,8 @@ namespace SeldaRex
                         }
                         return;
                     });
-                    remindDelayThread.IsBackground = true;
-                    remindDelayThread.Start();
+                    updateThread.IsBackground = true;
+                    updateThread.Start();
                 }
             }
             catch
@@ -369,11 +369,11 @@ namespace SeldaRex
                 userId.sGuid = info.sGuid;
                 userId.sZenteRixUA = info.sZenterixUA;
 
-                ReprotPlayerUpdateQuality((int)PlayerReportType.kStart, "", info.sVersion, userId);
+                ReportPlayerUpdateQuality((int)PlayerReportType.kStart, "", info.sVersion, userId);
 
                 DoDownloadPlayer(info, userId);
 
-                ReprotPlayerUpdateQuality(iReportType, sReportMsg, info.sVersion, userId);
+                ReportPlayerUpdateQuality(iReportType, sReportMsg, info.sVersion, userId);
             }
 
             catch (Exception ex)
@@ -595,7 +595,7 @@ namespace SeldaRex
         // sLocalPath 本地保存路径
         bool DoDownloadFile(string sUrl, string sMd5, string sLocalPath)
         {
-            System.IO.Stream azStream = null;
+            System.IO.Stream resStream = null;
             System.IO.Stream outStream = null;
 
             try
@@ -637,21 +637,21 @@ namespace SeldaRex
                 System.Net.HttpWebResponse webRes = (System.Net.HttpWebResponse)System.Net.WebRequest.Create(sUrl).GetResponse();
                 if (webRes.ContentLength != 0)
                 {
-                    azStream = webRes.GetResponseStream();
+                    resStream = webRes.GetResponseStream();
                     outStream = new System.IO.FileStream(sLocalPath, System.IO.FileMode.Create);
 
                     byte[] buffer = new byte[4096];
-                    int bytesRead = azStream.Read(buffer, 0, buffer.Length);
+                    int bytesRead = resStream.Read(buffer, 0, buffer.Length);
                     while (bytesRead > 0)
                     {
                         outStream.Write(buffer, 0, bytesRead);
-                        bytesRead = azStream.Read(buffer, 0, buffer.Length);
+                        bytesRead = resStream.Read(buffer, 0, buffer.Length);
                         System.Threading.Thread.Sleep(1);
                     }
 
-                    azStream.Close();
+                    resStream.Close();
                     outStream.Close();
-                    azStream = null;
+                    resStream = null;
                     outStream = null;
                 }
                 webRes.Close();
@@ -677,9 +677,9 @@ namespace SeldaRex
                 System.Diagnostics.Trace.WriteLine("[dl] " + ex.Message);
                 try
                 {
-                    if (azStream != null)
+                    if (resStream != null)
                     {
-                        azStream.Close();
+                        resStream.Close();
                     }
 
                     if (outStream != null)
@@ -799,7 +799,7 @@ namespace SeldaRex
             return "";
         }
 
-        private void ReprotPlayerUpdateQuality(int iReportType, string sErrorMsg, string sPlayerUpdateVersion, ZENTERIX.UserId tUserId)
+        private void ReportPlayerUpdateQuality(int iReportType, string sErrorMsg, string sPlayerUpdateVersion, ZENTERIX.UserId tUserId)
         {
             System.Threading.ThreadPool.QueueUserWorkItem(state =>
             {
