@@ -35,7 +35,7 @@ namespace SeldaRex
                         while (true)
                         {
                             VelreNex.NORRORIA.PrimaryProtocol obj = null;
-                            if (_vWaitTask.TryTake(out obj, -1))
+                            if (_vWaitTask.TryTake(out obj, Timeout.Infinite))
                             {
                                 try
                                 {
@@ -180,7 +180,6 @@ namespace SeldaRex
                 resp.sMessage = sMessage;
                 resp.vDownloadUrl = req.vDownloadUrl;
                 resp.sZipPath = req.sSavePath;
-                resp.sMessage = sMessage;
 
                 App app = (App)Application.Current;
                 app.AddPipeSendTask(resp, VelreNex.NORRORIA.PrimaryPackType.kSecPackTypeDownload);
@@ -356,7 +355,7 @@ namespace SeldaRex
                 string filePath = System.IO.Path.Combine(folder, "cfg");
                 if (System.IO.File.Exists(filePath))
                 {
-                    System.Diagnostics.Trace.WriteLine(String.Format("[dl] 文件已存在！！"));
+                    System.Diagnostics.Trace.WriteLine("[dl] 文件已存在！！");
                     SendDownloadPlayerBack(info, false);
                     return;
                 }
@@ -453,7 +452,7 @@ namespace SeldaRex
             {
                 iReportType = (int)PlayerReportType.kUnknowError;
 
-                sReportMsg = ex.Message.ToString();
+                sReportMsg = ex.Message;
                 System.Diagnostics.Trace.WriteLine("[dl] " + ex.Message);
             }
         }
@@ -885,7 +884,7 @@ namespace SeldaRex
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine(String.Format("[dl] HttpSendUniPacket error:{0}", ex.Message.ToString()));
+                System.Diagnostics.Trace.WriteLine(String.Format("[dl] HttpSendUniPacket error:{0}", ex.Message));
             }
         }
 

@@ -62,10 +62,7 @@ namespace SeldaRex
                     string sOpenClient = qsComb.Get("OpenClient");
                     string sCheckClientInstall = qsComb.Get("CheckClientInstall") ?? "";
 
-                    var rspJson = new JsonRsp
-                    {
-                        result = new JsonResult()
-                    };
+                    var rspJson = new JsonRsp();
                     if (sCheckClientInstall == "1") rspJson.result.isInstall = IsZenterixClientInstalled();
 
                     if (!string.IsNullOrEmpty(sOpenClient))
